@@ -356,7 +356,6 @@ public sealed class Plugin : BaseUnityPlugin
                         groundHeight.y,
                         player.transform.position.y);
                 }
-                factor *= MovementMath.LavaFactor(field("m_lavaProximity"), field("m_lavaHeightFactor"), field("m_lavaSlowHeight"), field("m_lavaSlowMax"));
             }
             // Turns a multiplier into a signed percent, for example factor 0.8 gives -20 and
             // factor 1 gives 0.
@@ -648,7 +647,7 @@ public sealed class Plugin : BaseUnityPlugin
 
     private void OnDestroy()
     {
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
         if (roundedBackground)
         {
             Destroy(roundedBackground);

@@ -1,0 +1,10 @@
+namespace MovementStats
+{
+    public enum SurfaceMode
+    {
+        Native,
+        SpeedyPaths,
+        Wading,
+        Swimming,
+    }
+}
