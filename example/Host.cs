@@ -26,7 +26,7 @@ public sealed class Host : IDisposable
         dummy = new GameObject("piece_TrainingDummy", typeof(Piece));
         dummy.GetComponent<Piece>().m_icon = Icon("TrainingDummy");
         scene.m_prefabs.Add(dummy);
-        player = NewPlayer();
+        NewPlayer();
     }
 
     /// <summary>
@@ -36,10 +36,20 @@ public sealed class Host : IDisposable
     {
         var body = new GameObject("Player", typeof(Player));
         new GameObject("FootStep", typeof(FootStep)).transform.parent = body.transform;
-        var player = body.GetComponent<Player>();
+        player = body.GetComponent<Player>();
         player.m_equipmentMovementModifier = -0.123f;
         player.m_skills.m_skills.Add(new Skills.SkillDef { m_skill = Skills.SkillType.Run, m_icon = Icon("Run") });
         return Player.m_localPlayer = player;
+    }
+
+    /// <summary>
+    /// Deep North snow over this much of the ground under the player, 0 to 1.
+    /// </summary>
+    public void DeepSnow(float cover)
+    {
+        player.m_lastBiome = Heightmap.Biome.DeepNorth;
+        player.m_lastHeightmap = new GameObject("Heightmap", typeof(Heightmap)).GetComponent<Heightmap>();
+        player.m_lastHeightmap.m_cultivationMask = cover;
     }
 
     public Component Load(Type plugin) => manager.AddComponent(plugin);

@@ -49,9 +49,7 @@ Step("edge of lava", () =>
 Step("deep snow", () =>
 {
     player.m_lavaProximity = 0f;
-    player.m_lastBiome = Heightmap.Biome.DeepNorth;
-    player.m_lastHeightmap = new UnityEngine.GameObject("Heightmap", typeof(Heightmap)).GetComponent<Heightmap>();
-    player.m_lastHeightmap.m_cultivationMask = 0.8f;
+    host.DeepSnow(0.8f);
     feet.m_groundMaterial = FootStep.GroundMaterial.Snow;
 });
 Step("jump", () =>
