@@ -57,6 +57,9 @@ Step("jump", () =>
     player.m_onGround = false;
     player.m_velocity = new UnityEngine.Vector3(0f, 4f, 0f);
 });
+Console.WriteLine("-- a new local player, before any physics frame");
+host.NewPlayer();
+host.Frame();
 host.Dispose();
 
 void Step(string place, Action change)
