@@ -43,6 +43,15 @@ public sealed class Host : IDisposable
     }
 
     /// <summary>
+    /// At the edge of lava, where its slowdown is half its maximum.
+    /// </summary>
+    public void NearLava()
+    {
+        player.m_lavaProximity = 0.665f;
+        player.m_lavaHeightFactor = 1f;
+    }
+
+    /// <summary>
     /// Deep North snow over this much of the ground under the player, 0 to 1.
     /// </summary>
     public void DeepSnow(float cover)

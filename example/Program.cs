@@ -43,8 +43,7 @@ Step("edge of lava", () =>
 {
     player.m_waterLevel = -10000f;
     player.m_inLiquid = player.m_swimming = false;
-    player.m_lavaProximity = 0.665f;
-    player.m_lavaHeightFactor = 1f;
+    host.NearLava();
 });
 Step("deep snow", () =>
 {

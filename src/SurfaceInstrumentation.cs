@@ -18,7 +18,7 @@ namespace MovementStats
         {
             if (applyStatusEffectSpeedMods == null || canMove == null || lavaProximity == null || begin == null || end == null)
             {
-                throw new ArgumentNullException(nameof(instructions), "A member that the surface instrumentation needs was not found");
+                throw new ArgumentNullException(null, "A member that the surface instrumentation needs was not found");
             }
             var code = new List<CodeInstruction>(instructions);
             var statusCall = code.FindIndex(instruction => instruction.Calls(applyStatusEffectSpeedMods));

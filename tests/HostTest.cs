@@ -44,11 +44,5 @@ public abstract class HostTest : IDisposable
         return output.ToString().Substring(start);
     }
 
-    protected void NearLava()
-    {
-        player.m_lavaProximity = 0.665f;
-        player.m_lavaHeightFactor = 1f;
-    }
-
     public void Dispose() => host.Dispose();
 }

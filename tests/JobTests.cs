@@ -59,7 +59,7 @@ public class JobTests : HostTest
             var frame = Step();
             Assert.Contains(label + ": <color=#FF8585>" + MovementMath.Percent((player.GetVelocity().z / plain - 1f) * 100f) + "</color>", frame);
         }
-        NearLava();
+        host.NearLava();
         Observed("Láva");
         player.m_lavaProximity = 0f;
         host.DeepSnow(0.8f);
@@ -70,7 +70,7 @@ public class JobTests : HostTest
     public void Fallback_applies_lava_and_snow_once_each_and_agrees_with_the_observed_sample()
     {
         Load();
-        NearLava();
+        host.NearLava();
         host.DeepSnow(0.7f);
         Assert.Contains("Láva≈ <color=#FF8585>-53.1 %</color>", Step(0));
         Assert.Contains("Láva: <color=#FF8585>-53.1 %</color>", Step());
@@ -123,7 +123,7 @@ public class JobTests : HostTest
         var logged = Logged();
         Step();
         Assert.Equal(logged, Logged());
-        NearLava();
+        host.NearLava();
         Step();
         Step();
         Assert.Equal(logged + 1, Logged());
@@ -154,7 +154,7 @@ public class JobTests : HostTest
     public void A_new_local_player_gets_its_own_samples()
     {
         Load();
-        NearLava();
+        host.NearLava();
         Assert.Contains("Láva: ", Step());
         host.NewPlayer();
         Assert.Contains(": P≈ <color=#FFFFFF>0.0 %</color>", Step(0));
