@@ -172,7 +172,7 @@ public class FootStep : MonoBehaviour
 
 public class Heightmap : MonoBehaviour
 {
-    public enum Biome { None, Meadows, AshLands, DeepNorth }
+    public enum Biome { Meadows, DeepNorth }
 
     /// <summary>
     /// How much of the terrain under the player is covered, 0 to 1.
