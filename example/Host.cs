@@ -1,4 +1,4 @@
-// The host's part, shared by the start and the tests: the world that the game would build (screen, HUD with a
+// The host's part, shared by the start and the tests: the world that the game would build (HUD with a
 // hotbar slot, the D.U.B. prefab, the local player), BepInEx's loading of a plugin (AddComponent on its manager
 // object) and the engine's loop (physics frames, then Update and OnGUI).
 using System;
