@@ -34,7 +34,7 @@ namespace MovementStats
 
         public static float SnowFactor(float thickness, float startHeight, float maxHeight, float slowMax, float groundY, float playerY) =>
             slowMax == 0f || thickness <= startHeight || groundY + thickness <= playerY || maxHeight <= startHeight ? 1f :
-                1f - (groundY + thickness - playerY - startHeight) / (maxHeight - startHeight) * slowMax;
+                1f - Math.Max(0f, Math.Min(1f, (groundY + thickness - playerY - startHeight) / (maxHeight - startHeight))) * slowMax;
 
         public static float CornerAlpha(float x, float y, float size, float radius)
         {

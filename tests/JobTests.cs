@@ -74,6 +74,10 @@ public class JobTests : HostTest
         host.DeepSnow(0.7f);
         Assert.Contains("Láva≈ <color=#FF8585>-53.1 %</color>", Step(0));
         Assert.Contains("Láva: <color=#FF8585>-53.1 %</color>", Step());
+        // Sunk 0.1 m into 0.7 m of snow, less than its start height: only the lava slows.
+        player.transform.position = new Vector3(0f, 0.6f, 0f);
+        Assert.Contains("Láva: <color=#FF8585>-25.0 %</color>", Step());
+        Assert.Contains("Láva≈ <color=#FF8585>-25.0 %</color>", Step(0, 3f));
     }
 
     [Fact]

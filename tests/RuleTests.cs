@@ -63,6 +63,7 @@ public class RuleTests
         Assert.Equal(1f, MovementMath.SnowFactor(0.8f, 0.2f, 1f, 0f, 0f, 0f));
         Assert.Equal(1f, MovementMath.SnowFactor(0.2f, 0.2f, 1f, 0.6f, 0f, 0f));
         Assert.Equal(1f, MovementMath.SnowFactor(0.8f, 0.2f, 1f, 0.6f, 0f, 0.9f));
+        Assert.Equal(0.4f, MovementMath.SnowFactor(1.5f, 0.2f, 1f, 0.6f, 0f, 0f), 4);
         Assert.Equal(0f, MovementMath.CornerAlpha(0.5f, 0.5f, 64f, 9f));
         Assert.Equal(0.5f, MovementMath.RectangleCornerAlpha(0f, 9f, 96f, 64f, 9f));
     }

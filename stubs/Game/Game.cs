@@ -55,7 +55,7 @@ public class Character : MonoBehaviour
             var depth = m_lastGroundHeight.y + snow - transform.position.y;
             if (snow > m_deepSnowSlowStartHeight && depth > 0f)
             {
-                speed *= 1f - (depth - m_deepSnowSlowStartHeight) / (m_deepSnowSlowMaxHeight - m_deepSnowSlowStartHeight) * m_deepSnowSlowMax;
+                speed *= 1f - Mathf.Clamp((depth - m_deepSnowSlowStartHeight) / (m_deepSnowSlowMaxHeight - m_deepSnowSlowStartHeight), 0f, 1f) * m_deepSnowSlowMax;
             }
         }
         if (!CanMove())
