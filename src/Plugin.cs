@@ -434,10 +434,9 @@ public sealed class Plugin : BaseUnityPlugin
         {
             return;
         }
-        var value = MovementMath.EffectPercent(before, after);
         plugin.liquidBefore = before;
         plugin.liquidAfter = after;
-        plugin.liquidPercent = value;
+        plugin.liquidPercent = MovementMath.EffectPercent(before, after);
         plugin.liquidTime = Time.unscaledTime;
     }
 
@@ -448,8 +447,7 @@ public sealed class Plugin : BaseUnityPlugin
         {
             return;
         }
-        var value = MovementMath.EffectPercent(before, after);
-        plugin.tarPercent = value;
+        plugin.tarPercent = MovementMath.EffectPercent(before, after);
         plugin.tarTime = Time.unscaledTime;
     }
 
