@@ -552,7 +552,7 @@ public sealed class Plugin : BaseUnityPlugin
             {
                 showEquipmentIcon.Value && equipmentIcon && drawTextureCoords != null ? equipmentIcon : null,
                 showRunIcon.Value && runIcon && drawTextureCoords != null ? runIcon : null,
-                (Sprite)null
+                null
             };
             var iconSize = rowHeight * 0.8f;
             int size;
