@@ -65,7 +65,7 @@ public sealed class Plugin : BaseUnityPlugin
     private MethodInfo calcSize;
     private PropertyInfo guiColor;
     private bool guiFailed;
-    private bool iconFailed;
+    private bool runIconFailed;
     private float tileSide = 80f;
     private readonly Vector3[] corners = new Vector3[4];
 
@@ -107,7 +107,7 @@ public sealed class Plugin : BaseUnityPlugin
             surfaceTime = liquidTime = tarTime = -100f;
             terrainBefore = terrainPercent = liquidPercent = tarPercent = null;
             runIcon = equipmentIcon = null;
-            equipmentIconFailed = fallbackLogged = iconFailed = false;
+            equipmentIconFailed = fallbackLogged = runIconFailed = false;
             playerFirstSeen = Time.unscaledTime;
             nextUpdate = 0f;
         }
@@ -129,7 +129,7 @@ public sealed class Plugin : BaseUnityPlugin
         speedText = MovementMath.FormatSpeed(MovementMath.HorizontalSpeed(velocity.x, velocity.z), speedUnit.Value);
         UpdateSurfaceText(player);
         // The running icon is looked up only until it is found or fails once.
-        if (showRunIcon.Value && !iconFailed && !runIcon)
+        if (showRunIcon.Value && !runIconFailed && !runIcon)
         {
             try
             {
@@ -141,7 +141,7 @@ public sealed class Plugin : BaseUnityPlugin
             }
             catch (Exception e)
             {
-                iconFailed = true;
+                runIconFailed = true;
                 Logger.LogWarning("Running icon unavailable: " + e.Message);
             }
         }
@@ -622,7 +622,7 @@ public sealed class Plugin : BaseUnityPlugin
                         }
                         else
                         {
-                            iconFailed = true;
+                            runIconFailed = true;
                             runIcon = null;
                         }
                         Logger.LogWarning("HUD icon could not be drawn (row " + row + "): " + e.Message);
